@@ -161,6 +161,8 @@ namespace Video_Joiner
         {
             this.Log = "";
             this.listVideoInfo = new List<VideoInfo>();
+            foreach (string file in listInputFile) this.listVideoInfo.Add(this.GetVideoInfo(file));
+            this.RePrepareJoin();
         }
 
         public void RePrepareJoin()
@@ -322,7 +324,7 @@ namespace Video_Joiner
             this.process.Start();
 
             string outputInfo = this.process.StandardError.ReadToEnd();
-            outputInfo = outputInfo.Replace(" 0x","");
+            outputInfo = outputInfo.Replace(" 0x","").Replace("[0x","");
 
             string regexW = "(?<width>[\\d]+)x(?<height>[\\d]+)";
             Match matchW = Regex.Match(outputInfo, regexW);
