@@ -122,14 +122,21 @@ public class VideoJoinerTests : IDisposable
         VideoJoinerCore core = new VideoJoinerCore("ffmpeg");
         ManualResetEventSlim running = new ManualResetEventSlim(false);
         bool finished = false;
-        core.OnProgress += (double percent) => running.Set();
+        int progress = 0;
+        core.OnProgress += (double percent) =>
+        {
+            Interlocked.Increment(ref progress);
+            running.Set();
+        };
         core.OnFinish += (string msg) => finished = true;
         core.ScaleVideo(input, 1280, 960, output);
         Assert.True(running.Wait(30000));
         core.Abort();
-        Thread.Sleep(1000);
+        Thread.Sleep(500);
+        int seen = Volatile.Read(ref progress);
+        Thread.Sleep(1500);
+        Assert.Equal(seen, Volatile.Read(ref progress));
         Assert.False(finished);
-        Assert.True(core.GetVideoInfo(output).Duration < 10);
     }
 
     [Fact]
