@@ -146,7 +146,7 @@ namespace Video_Joiner
         public VideoJoinerCore(string ffmpegPath)
         {
             this.FFMPEGPath = ffmpegPath;
-            this.process = new Process();
+            this.process = null;
             this.listVideoInfo = new List<VideoInfo>();
         }
 
@@ -290,6 +290,9 @@ namespace Video_Joiner
                 || e.Data.Contains("do not match the")
                 || e.Data.Contains("Failed to configure")
                 || e.Data.Contains("matches no streams")
+                || e.Data.Contains("No such file or directory")
+                || e.Data.Contains("Invalid argument")
+                || e.Data.Contains("Invalid data found")
                 )
             {
                 if (this.onError != null)
@@ -302,7 +305,7 @@ namespace Video_Joiner
 
         public void Abort()
         {
-            if (!this.process.HasExited) this.process.Kill();
+            if (this.process != null && !this.process.HasExited) this.process.Kill();
         }
 
         public VideoInfo GetVideoInfo(string FilePath)
@@ -319,14 +322,14 @@ namespace Video_Joiner
             startInfo.CreateNoWindow = true;
             startInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
-            this.process = new Process();
-            this.process.StartInfo = startInfo;
-            this.process.Start();
+            Process process = new Process();
+            process.StartInfo = startInfo;
+            process.Start();
 
-            string outputInfo = this.process.StandardError.ReadToEnd();
+            string outputInfo = process.StandardError.ReadToEnd();
             outputInfo = outputInfo.Replace(" 0x","").Replace("[0x","");
 
-            string regexW = "(?<width>[\\d]+)x(?<height>[\\d]+)";
+            string regexW = "Video: [^\\n]*?(?<width>[\\d]+)x(?<height>[\\d]+)";
             Match matchW = Regex.Match(outputInfo, regexW);
             if (matchW.Success)
             {
@@ -338,7 +341,8 @@ namespace Video_Joiner
             Match matchTime = Regex.Match(outputInfo, regexTime);
             if (matchTime.Success)
             {
-                TimeSpan timeDur = TimeSpan.Parse(matchTime.Groups["duration"].Value.Trim());
+                TimeSpan timeDur = new TimeSpan();
+                TimeSpan.TryParse(matchTime.Groups["duration"].Value.Trim(), out timeDur);
 
                 int timeDuration = (int)timeDur.TotalSeconds;
                 videoinfo.Duration = timeDuration;

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Video_Joiner;
 using Xunit;
 
@@ -19,12 +20,12 @@ public class VideoJoinerTests : IDisposable
         Directory.Delete(dir, true);
     }
 
-    private string MakeClip(string name, int seconds, bool audio)
+    private string MakeClip(string name, int seconds, bool audio, string options = "")
     {
         string path = Path.Combine(dir, name);
         string args = "-loglevel error -f lavfi -i testsrc=size=320x240:rate=25:duration=" + seconds;
         if (audio) args += " -f lavfi -i sine=duration=" + seconds;
-        Process.Start("ffmpeg", args + " -y \"" + path + "\"").WaitForExit();
+        Process.Start("ffmpeg", args + options + " -y \"" + path + "\"").WaitForExit();
         return path;
     }
 
@@ -61,6 +62,9 @@ public class VideoJoinerTests : IDisposable
         Assert.Equal(3, info.Duration);
         Assert.Equal(320, info.Width);
         Assert.Equal(240, info.Height);
+        info = Info(MakeClip("clip_640x480.mkv", 3, true, " -live 1"));
+        Assert.Equal(0, info.Duration);
+        Assert.Equal(320, info.Width);
     }
 
     [Fact]
@@ -71,6 +75,13 @@ public class VideoJoinerTests : IDisposable
         string printed;
         Assert.Equal(0, Run(out printed, "convert", input, output, "5"));
         Assert.Equal(3, Info(output).Duration);
+        File.WriteAllText(Path.Combine(dir, "a.txt"), "text");
+        foreach (string[] names in new string[][] { new string[] { "none.mp4", "b.avi" }, new string[] { "a.mp4", "b.xyz" }, new string[] { "a.txt", "b.avi" } })
+        {
+            Task<int> failed = Task.Run(() => Run(out _, "convert", Path.Combine(dir, names[0]), Path.Combine(dir, names[1]), "5"));
+            Assert.True(failed.Wait(30000));
+            Assert.Equal(1, failed.Result);
+        }
     }
 
     [Fact]
@@ -129,8 +140,10 @@ public class VideoJoinerTests : IDisposable
             running.Set();
         };
         core.OnFinish += (string msg) => finished = true;
+        core.Abort();
         core.ScaleVideo(input, 1280, 960, output);
         Assert.True(running.Wait(30000));
+        core.GetVideoInfo(input);
         core.Abort();
         Thread.Sleep(500);
         int seen = Volatile.Read(ref progress);
