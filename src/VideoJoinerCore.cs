@@ -327,7 +327,7 @@ namespace Video_Joiner
             process.Start();
 
             string outputInfo = process.StandardError.ReadToEnd();
-            outputInfo = outputInfo.Replace(" 0x","").Replace("[0x","");
+            outputInfo = outputInfo.Replace(" 0x","");
 
             string regexW = "Video: [^\\n]*?(?<width>[\\d]+)x(?<height>[\\d]+)";
             Match matchW = Regex.Match(outputInfo, regexW);
