@@ -242,8 +242,6 @@ namespace Video_Joiner
             Log += e.Data + "\r\n";
             Console.WriteLine("Err: " + e.Data);
 
-            string regexTime;
-
             if (e.Data == null) return;
             if (e.Data.Contains("Duration"))
             {
@@ -252,13 +250,13 @@ namespace Video_Joiner
             {
                 //frame=  310 fps=278 q=-1.0 Lsize=    9937kB time=00:00:10.30 bitrate=7907.3kbits/s    
 
-                regexTime = "time=(?<time>[^b]+)";
-                Match matchTime2 = Regex.Match(e.Data, regexTime);
-                if (matchTime2.Success)
+                string regexTime = "time=(?<time>[^b]+)";
+                Match matchTime = Regex.Match(e.Data, regexTime);
+                if (matchTime.Success)
                 {
                     TimeSpan timeDur = new TimeSpan();
 
-                    TimeSpan.TryParse(matchTime2.Groups["time"].Value.Trim(), out timeDur);
+                    TimeSpan.TryParse(matchTime.Groups["time"].Value.Trim(), out timeDur);
                     double currentTime = timeDur.TotalSeconds;
                     if (currentTime > 0)
                     {
