@@ -192,9 +192,9 @@ namespace Video_Joiner
             string strRunCmd = "";
 
             #region "Merge"
-            foreach (VideoInfo item2 in this.listVideoInfo)
+            foreach (VideoInfo item in this.listVideoInfo)
             {
-                strRunCmd += " -i \"" + item2.FullPath + "\"";
+                strRunCmd += " -i \"" + item.FullPath + "\"";
             }
 
             strRunCmd += " -filter_complex \"";
