@@ -342,8 +342,7 @@ namespace Video_Joiner
                 TimeSpan timeDur = new TimeSpan();
                 TimeSpan.TryParse(matchTime.Groups["duration"].Value.Trim(), out timeDur);
 
-                int timeDuration = (int)timeDur.TotalSeconds;
-                videoinfo.Duration = timeDuration;
+                videoinfo.Duration = (int)timeDur.TotalSeconds;
             }
             #endregion
 
