@@ -72,8 +72,7 @@ public class VideoJoinerTests : IDisposable
     {
         string input = MakeClip("a.mp4", 3, true);
         string output = Path.Combine(dir, "a.avi");
-        string printed;
-        Assert.Equal(0, Run(out printed, "convert", input, output, "5"));
+        Assert.Equal(0, Run(out _, "convert", input, output, "5"));
         Assert.Equal(3, Info(output).Duration);
         File.WriteAllText(Path.Combine(dir, "a.txt"), "text");
         foreach (string[] names in new string[][] { new string[] { "none.mp4", "b.avi" }, new string[] { "a.mp4", "b.xyz" }, new string[] { "a.txt", "b.avi" } })
